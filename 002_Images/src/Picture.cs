@@ -159,6 +159,23 @@ namespace Images
         }
 
         /// <summary>
+        /// EXIF orientation values that need a mirror or a turn to show the picture upright.
+        /// </summary>
+        public static class OrientationValue
+        {
+            /// <summary>Mirrored left to right.</summary>
+            public const int Horz = 2;
+            /// <summary>Turned by 180 degrees.</summary>
+            public const int HorzVert = 3;
+            /// <summary>Mirrored top to bottom.</summary>
+            public const int Vert = 4;
+            /// <summary>Turned by 90 degrees.</summary>
+            public const int VertHorz = 6;
+            /// <summary>Turned by 270 degrees.</summary>
+            public const int VertHorzRot = 8;
+        }
+
+        /// <summary>
         /// 1 is the EXIF value for an upright picture, used when the tag is absent.
         /// </summary>
         private int m_Orientation = 1;
@@ -579,7 +596,7 @@ namespace Images
             {
                 var immage = new Bitmap(thumbnail);
                 Histogram.GetHistogram(immage, 
-                                ref m_RedHistogram, ref m_GreenHistogram, ref m_BlueHistogram);
+                                out m_RedHistogram, out m_GreenHistogram, out m_BlueHistogram);
             }
         }
 
