@@ -117,7 +117,7 @@ namespace PictureFilter
             // This must match one of the keys above exactly, or the lookup in
             // FindTheSimilarPictures fails.
             this.SimilarPictureSearchCondition.SelectedItem = "Taken in (+/-) 15secs";
-            // The time window applies only to the ByDateAndObject search.
+            // The time window applies only to the SimilarPictureInDateTime search.
             // SimilarPicturesSelectionChanged and OnProcessing turn it on just for that choice.
             this.SimilarPictureSearchCondition.IsEnabled = false;
 
@@ -139,16 +139,16 @@ namespace PictureFilter
 
             // Setup the drop down list for picture similarity search.
 
-            this.SimilarPictures.Items.Add(FindSimilarPictures.ByHistogram.ToString());
-            this.SimilarPictures.Items.Add(FindSimilarPictures.ByObject.ToString());
-            this.SimilarPictures.Items.Add(FindSimilarPictures.ByDate.ToString());
-            this.SimilarPictures.Items.Add(FindSimilarPictures.ByDateAndObject.ToString());
-            this.SimilarPictures.Items.Add(FindSimilarPictures.ByLocation.ToString());
-            this.SimilarPictures.Items.Add(FindSimilarPictures.None.ToString());
+            this.SimilarPictures.Items.Add(FindSimilarPictures.Diabled.ToString());
+            this.SimilarPictures.Items.Add(FindSimilarPictures.SimilarPicturesInFileSize.ToString());
+            this.SimilarPictures.Items.Add(FindSimilarPictures.SimilarPicturesInFileName.ToString());
+            this.SimilarPictures.Items.Add(FindSimilarPictures.SimilarPictureInDateTime.ToString());
+            this.SimilarPictures.Items.Add(FindSimilarPictures.SimilarPictureInHistogram.ToString());
+            this.SimilarPictures.Items.Add(FindSimilarPictures.PicturesInTheSameFolder.ToString());
 
             // The first choice is a histogram search, so selecting a picture starts a search at
             // once.
-            this.SimilarPictures.SelectedItem = FindSimilarPictures.ByHistogram.ToString();
+            this.SimilarPictures.SelectedItem = FindSimilarPictures.SimilarPictureInHistogram.ToString();
 
             // Asynchronous event handling from the presenter.
 
@@ -389,8 +389,9 @@ namespace PictureFilter
                 // been emptied.
                 this.ImageTabControl.SelectedIndex = 0;
 
-                // Any choice other than "None" is passed to the presenter as its enum name string.
-                if ((string)this.SimilarPictures.SelectedItem != FindSimilarPictures.None.ToString())
+                // Any choice other than the histogram search is passed to the presenter as its enum
+                // name string.
+                if ((string)this.SimilarPictures.SelectedItem != FindSimilarPictures.SimilarPictureInHistogram.ToString())
                 {
                     this.m_PictureFilterPresenter.SearchSimilarPictures(
                         pic, 
@@ -411,9 +412,9 @@ namespace PictureFilter
 
                     object mylock = new object();
 
-                    // This branch handles the "None" choice. It runs a histogram-only scan here
-                    // instead of the presenter search, using the current option values that were
-                    // copied into locals above.
+                    // This branch handles the SimilarPictureInHistogram choice. It runs a
+                    // histogram-only scan here instead of the presenter search, using the current
+                    // option values that were copied into locals above.
                     System.Threading.Tasks.Parallel.ForEach(this.m_Pictures, picture =>
                         {
                             // The picture is never compared with itself. New candidates stop being
@@ -745,11 +746,11 @@ namespace PictureFilter
 
         private void SimilarPicturesSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            // The timing condition list only makes sense for the date-and-object search, so it is
+            // The timing condition list only makes sense for the date-time search, so it is
             // enabled just for that choice.
             if (
                 (string)this.SimilarPictures.SelectedItem == 
-                FindSimilarPictures.ByDateAndObject.ToString())
+                FindSimilarPictures.SimilarPictureInDateTime.ToString())
             {
                 this.SimilarPictureSearchCondition.IsEnabled = true;
             }
@@ -1451,8 +1452,8 @@ namespace PictureFilter
                     this.SimilarPictures.IsEnabled = !e.Busy;
                     this.GeoTagButton.IsEnabled = !e.Busy;
                     // The timing list is re-enabled after a busy period only when the
-                    // date-and-object search is chosen.
-                    this.SimilarPictureSearchCondition.IsEnabled = !e.Busy && ((string)this.SimilarPictures.SelectedItem == FindSimilarPictures.ByDateAndObject.ToString());
+                    // date-time search is chosen.
+                    this.SimilarPictureSearchCondition.IsEnabled = !e.Busy && ((string)this.SimilarPictures.SelectedItem == FindSimilarPictures.SimilarPictureInDateTime.ToString());
                     // Abort is the only control enabled while the presenter reports it is busy.
                     this.ButtonAbort.IsEnabled = e.Busy;
                     // The label shows every directory currently being searched.
@@ -1475,7 +1476,7 @@ namespace PictureFilter
                 this.PictureSorting.IsEnabled = !e.Busy;
                 this.SimilarPictures.IsEnabled = !e.Busy;
                 this.GeoTagButton.IsEnabled = !e.Busy;
-                this.SimilarPictureSearchCondition.IsEnabled = !e.Busy && ((string)this.SimilarPictures.SelectedItem == FindSimilarPictures.ByDateAndObject.ToString());
+                this.SimilarPictureSearchCondition.IsEnabled = !e.Busy && ((string)this.SimilarPictures.SelectedItem == FindSimilarPictures.SimilarPictureInDateTime.ToString());
                 this.ButtonAbort.IsEnabled = e.Busy;
                 this.FileNameLabel.Content = this.m_PictureFilterPresenter.AllDirectoriesInString;
             }
