@@ -583,7 +583,7 @@ namespace PictureFilterPresenter
                 }
             }
         }
-        public void DetectObjectsInPictures(int scaledImageSize)
+        public void DetectObjectsInPictures(IList<Picture> pictures, int scaledImageSize)
         {
             if (!Busy)
             {
@@ -591,15 +591,13 @@ namespace PictureFilterPresenter
                 {
                     Busy = true;
                     int i = 0;
-                    foreach (Picture p in m_PictureDataBase.Pictures)
+                    foreach (Picture p in pictures)
                     {
                         if (!Aborted)
                         {
                             p.DetectObject(scaledImageSize);
                             i++;
-                            // The total comes from the database count at the time each report is
-                            // made.
-                            OnReportProgress(new ProgressReportEvent("Detecting Objects in the picture", i, m_PictureDataBase.NumberOfPictures()));
+                            OnReportProgress(new ProgressReportEvent("Detecting Objects in the picture", i, pictures.Count));
                         }
                     }
                 }

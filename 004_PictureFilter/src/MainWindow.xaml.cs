@@ -681,7 +681,7 @@ namespace PictureFilter
                                 // Detection runs on a worker thread. The sort by object count is
                                 // queued back on the dispatcher because it touches the bound
                                 // collection.
-                                this.m_PictureFilterPresenter.DetectObjectsInPictures(this.m_Options.ScaledImageSize);
+                                this.m_PictureFilterPresenter.DetectObjectsInPictures(this.Pictures, this.m_Options.ScaledImageSize);
 
                                 this.Dispatcher.BeginInvoke(new Action(() =>
                                     {
