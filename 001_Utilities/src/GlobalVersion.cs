@@ -12,6 +12,16 @@ namespace Utilities {
     public static class GlobalVersion {
         private const string latestVersionFile = "https://downloads.example/LatestPictureFilterVersion.xml";
 
+        /// <summary>
+        /// The version file's address: PICTUREFILTER_LATEST_VERSION_FILE when it is set, else the
+        /// maker's server.
+        /// </summary>
+        private static string LatestVersionFile {
+            get {
+                return Environment.GetEnvironmentVariable("PICTUREFILTER_LATEST_VERSION_FILE") ?? latestVersionFile;
+            }
+        }
+
         public static Version CurrentPictureFilterVersion { 
             get {
                 return new Version(1, 1, 2);
@@ -21,7 +31,7 @@ namespace Utilities {
         public static Version LatestPictureFilterVersion {
             get {
                 var urlXML = new XmlDocument();
-                urlXML.LoadXml(GetWebPage(latestVersionFile));
+                urlXML.LoadXml(GetWebPage(LatestVersionFile));
                 var urlLocation = urlXML.SelectSingleNode("//latestversion").InnerText;
                 return new Version(urlLocation);
             }
@@ -29,7 +39,7 @@ namespace Utilities {
 
         public static void DownloadLatestVersion() {
             var urlXML = new XmlDocument();
-            urlXML.LoadXml(GetWebPage(latestVersionFile));
+            urlXML.LoadXml(GetWebPage(LatestVersionFile));
             var p = new System.Diagnostics.Process();
             p.StartInfo.FileName = urlXML.SelectSingleNode("//latestversionurl").InnerText;
             p.StartInfo.Arguments = "-n";
