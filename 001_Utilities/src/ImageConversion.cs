@@ -70,9 +70,9 @@ namespace Utilities {
                     var iOld = 0;
                     int x;
                     for (x = 0; x < newW; ++x) {
-                        newScan0[y * newStride + x] = (byte) (0.299f * currentScan0[y * currentStride + iOld + 0]
+                        newScan0[y * newStride + x] = (byte) (0.299f * currentScan0[y * currentStride + iOld + 2]
                                                               + 0.587f * currentScan0[y * currentStride + iOld + 1]
-                                                              + 0.114f * currentScan0[y * currentStride + iOld + 2]);
+                                                              + 0.114f * currentScan0[y * currentStride + iOld + 0]);
                         iOld += 3;
                     }
                 }
@@ -83,10 +83,10 @@ namespace Utilities {
                     int x;
                     for (x = 0; x < newW; ++x) {
                         newScan0[y * newStride + x] 
-                            = (byte) ((currentScan0[y * currentStride + iOld + 0] / 255f) 
-                            * (0.299f * currentScan0[y * currentStride + iOld + 1] 
-                            + 0.587f * currentScan0[y * currentStride + iOld + 2] 
-                            + 0.114f * currentScan0[y * currentStride + iOld + 3]));
+                            = (byte) ((currentScan0[y * currentStride + iOld + 3] / 255f) 
+                            * (0.299f * currentScan0[y * currentStride + iOld + 2] 
+                            + 0.587f * currentScan0[y * currentStride + iOld + 1] 
+                            + 0.114f * currentScan0[y * currentStride + iOld + 0]));
                         iOld += 4;
                     }                
                 }
