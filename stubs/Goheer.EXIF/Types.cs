@@ -1,13 +1,40 @@
 // Stand-in for the Goheer.EXIF library's types (served by no registry here).
-using System;
 using System.Collections;
 
 namespace Goheer.EXIF
 {
+    /// <summary>
+    /// EXIF tag id to tag name, for the tags the program reads and a few common camera tags.
+    /// </summary>
     public class translation : Hashtable
     {
+        /// <summary>
+        /// Fills the table.
+        /// </summary>
+        public translation()
+        {
+            Add(0x0001, "Gps LatitudeRef");
+            Add(0x0002, "Gps Latitude");
+            Add(0x0003, "Gps LongitudeRef");
+            Add(0x0004, "Gps Longitude");
+            Add(0x0007, "Gps GpsTime");
+            Add(0x010F, "Equip Make");
+            Add(0x0110, "Equip Model");
+            Add(0x0112, "Orientation");
+            Add(0x0132, "Date Time");
+            Add(0x5029, "Thumbnail Orientation");
+            Add(0x829A, "Exposure Time");
+            Add(0x829D, "F-Number");
+            Add(0x8827, "ISO Speed");
+            Add(0x9003, "DTOrig");
+            Add(0x9004, "DTDigitized");
+            Add(0x920A, "Focal Length");
+        }
     }
 
+    /// <summary>
+    /// Ids of the GPS tags.
+    /// </summary>
     public enum ExifMethods
     {
         GpsLatitudeRef = 1,
@@ -16,37 +43,14 @@ namespace Goheer.EXIF
         GpsLongitude = 4
     }
 
+    /// <summary>
+    /// GDI+ property item type codes.
+    /// </summary>
     public enum PropertyTagType
     {
+        ASCII = 2,
+        Short = 3,
+        Long = 4,
         Rational = 5
-    }
-
-    public class GPSRational
-    {
-        public GPSRational(double value)
-        {
-        }
-
-        public GPSRational(byte[] value)
-        {
-        }
-
-        public byte[] ToBytes()
-        {
-            return new byte[24];
-        }
-
-        public double ToDouble()
-        {
-            return 0;
-        }
-    }
-
-    public static class DateTimeConversion
-    {
-        public static DateTime ParseDate(string text)
-        {
-            throw new FormatException();
-        }
     }
 }
