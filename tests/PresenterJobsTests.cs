@@ -138,6 +138,28 @@ namespace PictureFilter.Tests
         }
 
         [Fact]
+        public void DetectingObjectsGivesThePicturesHandedInTheirCounts()
+        {
+            string edge = Draw("edge.bmp", Color.White, 100, 100);
+            string plain = Draw("plain.bmp", Color.Black, 100, 100);
+            m_Presenter.AddPictureDirectory(new[] { m_Folder }, new List<string> { "*.bmp" }, false, true);
+            var pictures = new List<Picture> { m_Presenter.GetPicture(edge), m_Presenter.GetPicture(plain) };
+            string original = ImageProcessing.HaarCascadeFile;
+            ImageProcessing.HaarCascadeFile = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "data", "halves_cascade.xml");
+            try
+            {
+                m_Presenter.DetectObjectsInPictures(pictures, 100);
+            }
+            finally
+            {
+                ImageProcessing.HaarCascadeFile = original;
+            }
+
+            Assert.Single(pictures[0].ObjectDetected);
+            Assert.Empty(pictures[1].ObjectDetected);
+        }
+
+        [Fact]
         public void AbortWhileBusyWarnsAndStopsTakingNewPictures()
         {
             var pictures = OpenPictures("one.jpg", "two.jpg", "three.jpg");

@@ -40,7 +40,7 @@ namespace PictureFilter.Properties
         }
 
         [UserScopedSetting]
-        [DefaultSettingValue("128")]
+        [DefaultSettingValue("256")]
         public int ScaledImageSize
         {
             get { return (int)this["ScaledImageSize"]; }
