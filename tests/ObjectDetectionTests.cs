@@ -18,7 +18,7 @@ namespace PictureFilter.Tests
         /// </summary>
         private static readonly Rectangle m_Block = new Rectangle(30, 30, 40, 40);
 
-        private static readonly string m_Halves = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "halves_cascade.xml");
+        internal static readonly string m_Halves = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "halves_cascade.xml");
 
         private static Bitmap Picture(Brush brush, Rectangle area)
         {

@@ -145,7 +145,7 @@ namespace PictureFilter.Tests
             m_Presenter.AddPictureDirectory(new[] { m_Folder }, new List<string> { "*.bmp" }, false, true);
             var pictures = new List<Picture> { m_Presenter.GetPicture(edge), m_Presenter.GetPicture(plain) };
             string original = ImageProcessing.HaarCascadeFile;
-            ImageProcessing.HaarCascadeFile = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "data", "halves_cascade.xml");
+            ImageProcessing.HaarCascadeFile = ObjectDetectionTests.m_Halves;
             try
             {
                 m_Presenter.DetectObjectsInPictures(pictures, 100);
