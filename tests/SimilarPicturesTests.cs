@@ -49,6 +49,7 @@ namespace PictureFilter.Tests
             string red = Draw("red.png", Color.Red);
             File.Copy(red, Path.Combine(m_Folder, "copy.png"));
             Draw("grey.png", Color.FromArgb(120, 130, 140));
+            Draw("blue.png", Color.Blue);
             Open();
 
             Picture picture = m_Presenter.GetPicture(red);
@@ -62,6 +63,7 @@ namespace PictureFilter.Tests
 
             Assert.True(similar("copy.png"));
             Assert.False(similar("grey.png"));
+            Assert.False(similar("blue.png"));
         }
     }
 }

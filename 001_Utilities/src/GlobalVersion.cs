@@ -63,11 +63,14 @@ namespace Utilities {
                 var responseStream = hwResponse.GetResponseStream();
                 sr = new StreamReader(responseStream, Encoding.UTF8);
                 html = sr.ReadToEnd();
-                hwResponse.Close();
-                sr.Close();
             }
-            catch (Exception) {
-                html = string.Empty;
+            finally {
+                // A failed request or read reaches the caller; the reader and response are
+                // closed either way.
+                if (sr != null)
+                    sr.Close();
+                if (hwResponse != null)
+                    hwResponse.Close();
             }
             return html;
         }

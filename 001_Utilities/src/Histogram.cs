@@ -49,16 +49,17 @@ namespace Utilities {
 
                 for (int y = 0; y < height; y++) {
                     for (int x = 0; x < width; x++) {
+                        // pure black and pure white pixels are left out
                         if 
                         (
-                            (image_pointer[blueOffset] != 0 && 
-                            image_pointer[greenOffset] != 0 && 
+                            (image_pointer[blueOffset] != 0 || 
+                            image_pointer[greenOffset] != 0 || 
                             image_pointer[redOffset] != 0
                             )
-                            ||
+                            &&
                             (
-                              image_pointer[blueOffset] != 255 && 
-                              image_pointer[greenOffset] != 255 && 
+                              image_pointer[blueOffset] != 255 || 
+                              image_pointer[greenOffset] != 255 || 
                               image_pointer[redOffset] != 255
                             )
                         ) {

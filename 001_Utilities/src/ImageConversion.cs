@@ -95,7 +95,9 @@ namespace Utilities {
             bmp.UnlockBits(currentPic);
             newBmp.UnlockBits(newPic);
 
-            return ComplexImage.FromBitmap(newBmp);
+            using (newBmp) {
+                return ComplexImage.FromBitmap(newBmp);
+            }
         }
     }
 }

@@ -9,7 +9,6 @@ namespace Utilities
     {
         public static string ComputeMd5Code(Object obj)
         {
-            MD5 md5 = MD5.Create();
             // A null object gives an empty string rather than a hash.
             if (obj != null)
             {
@@ -18,7 +17,11 @@ namespace Utilities
                 // BinaryFormatter throws on types not marked serializable, and its bytes carry
                 // type names, so the hash changes if types are renamed or moved.
                 binFormatter.Serialize(mStream, obj);
-                byte[] hash = md5.ComputeHash(mStream.ToArray());
+                byte[] hash;
+                using (MD5 md5 = MD5.Create())
+                {
+                    hash = md5.ComputeHash(mStream.ToArray());
+                }
                 // Create a new Stringbuilder to collect the bytes and create a string.
                 StringBuilder sBuilder = new StringBuilder();
 
