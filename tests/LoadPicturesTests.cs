@@ -35,6 +35,21 @@ namespace PictureFilter.Tests
         }
 
         [Fact]
+        public void OpenFolderMakesTheMissingPictureTable()
+        {
+            using (var session = Images.NHibernateHelper.OpenSession())
+            {
+                session.CreateSQLQuery("DROP TABLE Picture").ExecuteUpdate();
+            }
+            string jpg = Draw("one.jpg", Color.Red);
+
+            var restarted = new PictureFilterPresenter.PictureFilterPresenter();
+            restarted.AddPictureDirectory(new[] { m_Folder }, JpgAndPng, false, true);
+
+            Assert.Equal(jpg, restarted.GetPicture(jpg).FilePath);
+        }
+
+        [Fact]
         public void ReloadAnnouncesTheStoredPicturesAndDropsDeletedOnes()
         {
             string kept = Draw("kept.jpg", Color.Red);

@@ -13,23 +13,27 @@ namespace Images
     {
         /// <summary>
         /// Built lazily on first use and then reused for every session; the check-then-assign is
-        /// not locked, so two threads arriving together may each build a factory.
+        /// locked, so two threads arriving together share one factory.
         /// </summary>
         private static ISessionFactory m_SessionFactory;
+        private static readonly object m_SessionFactoryLock = new object();
 
         private static ISessionFactory SessionFactory
         {
             get
             {
-                if (m_SessionFactory == null)
+                lock (m_SessionFactoryLock)
                 {
-                    Configuration cfg = new Configuration();
-                    cfg.Configure("hibernate.cfg.xml");
-                    cfg.AddAssembly(typeof(Picture).Assembly);
+                    if (m_SessionFactory == null)
+                    {
+                        Configuration cfg = new Configuration();
+                        cfg.Configure("hibernate.cfg.xml");
+                        cfg.AddAssembly(typeof(Picture).Assembly);
 
-                    m_SessionFactory = cfg.BuildSessionFactory();
+                        m_SessionFactory = cfg.BuildSessionFactory();
+                    }
+                    return m_SessionFactory;
                 }
-                return m_SessionFactory;
             }
         }
 
@@ -44,8 +48,8 @@ namespace Images
         }
 
         /// <summary>
-        /// Creates the tables from the mappings without printing the script; with recreate true it
-        /// drops existing tables first, losing all stored pictures.
+        /// Creates the missing tables from the mappings without printing the script, keeping the
+        /// stored pictures; with recreate true it drops existing tables first, losing them all.
         /// </summary>
         public static void LoadNHibernateCfg(bool recreate = false)
         {
@@ -54,8 +58,15 @@ namespace Images
             // "hibernate.cfg.xml" explicitly.
             cfg.Configure();
             cfg.AddAssembly(typeof(Picture).Assembly);
-            SchemaExport exp = new SchemaExport(cfg);
-            exp.Execute(false, recreate, false);
+            if (recreate)
+            {
+                SchemaExport exp = new SchemaExport(cfg);
+                exp.Execute(false, true, false);
+            }
+            else
+            {
+                new SchemaUpdate(cfg).Execute(false, true);
+            }
         }
     }
 }

@@ -190,7 +190,7 @@ namespace Images
         /// Wraps the result in a new Bitmap, so each access decodes the file again and the caller
         /// owns the returned bitmap.
         /// </summary>
-        public virtual Bitmap Thumbnail { get { return new Bitmap(GetThumbnail()); } }
+        public virtual Bitmap Thumbnail { get { using (var thumbnail = GetThumbnail()) return new Bitmap(thumbnail); } }
 
 
         private System.Collections.Generic.List<Rectangle> m_ObjectDetected 
@@ -403,10 +403,12 @@ namespace Images
                         new MemoryStream(thumbnails.Length))
                     {
                         stream.Write(thumbnails, 0, thumbnails.Length);
-                        Image immage = Image.FromStream(stream);
-                        // Copied into a new Bitmap because an image read from a stream needs that
-                        // stream alive, and the stream is disposed on leaving this block.
-                        return new Bitmap(immage, immage.Width, immage.Height);
+                        using (Image immage = Image.FromStream(stream))
+                        {
+                            // Copied into a new Bitmap because an image read from a stream needs
+                            // that stream alive, and the stream is disposed on leaving this block.
+                            return new Bitmap(immage, immage.Width, immage.Height);
+                        }
                     }
                 }
             }
@@ -445,6 +447,7 @@ namespace Images
                 }
                 catch (Exception e)
                 {
+                    StripData();
                     throw new Exception("The image file : " + m_FilePath + " is invalid!", e);
                 }
             }
@@ -594,9 +597,11 @@ namespace Images
             //get histogram of the picture's thumbnail
             using(var thumbnail = GetThumbnail())
             {
-                var immage = new Bitmap(thumbnail);
-                Histogram.GetHistogram(immage, 
-                                out m_RedHistogram, out m_GreenHistogram, out m_BlueHistogram);
+                using (var immage = new Bitmap(thumbnail))
+                {
+                    Histogram.GetHistogram(immage, 
+                                    out m_RedHistogram, out m_GreenHistogram, out m_BlueHistogram);
+                }
             }
         }
 
@@ -611,7 +616,7 @@ namespace Images
 
             if (m_Image != null)
             {
-                // Dropped without Dispose, so the native bitmap is released only by finalisation.
+                m_Image.Dispose();
                 m_Image = null;
             }
 

@@ -171,10 +171,9 @@ namespace Images
                         var filePaths = Directory.GetFiles(dir, fil,
                                             SearchOption.AllDirectories);
 
-                        if (filePaths.Length > 0)
+                        // Added once, however many file patterns match.
+                        if (filePaths.Length > 0 && !m_SearchDirectories.Contains(dir))
                         {
-                            // Added once for each file pattern that matches, so a folder holding
-                            // both jpg and png files is listed twice.
                             m_SearchDirectories.Add(dir);
                         }
                         // Files are decoded in parallel; AddPicture's lock makes database writes
@@ -182,15 +181,19 @@ namespace Images
                         Parallel.For(0, filePaths.Count(), //run in parallel
                                     i => 
                                         {
+                                            Picture pic;
                                             try
                                             {
-                                                Picture pic = new Picture(filePaths[i]);
-                                                AddPicture(pic);
+                                                pic = new Picture(filePaths[i]);
                                             }
                                             catch (Exception)
                                             {
                                                 //ignore bad file
+                                                return;
                                             }
+                                            // A database failure is not a bad file: it reaches
+                                            // the caller.
+                                            AddPicture(pic);
                                         });
                     }
                 }  

@@ -201,14 +201,15 @@ namespace Images
             {
                 try
                 {
-                    // Loads and deletes every Picture through the session; any failure is rolled
-                    // back and swallowed, so the caller never learns of it.
+                    // Loads and deletes every Picture through the session; a failure is rolled
+                    // back and rethrown.
                     session.Delete("from Picture");
                     transaction.Commit();
                 }
                 catch (System.Exception)
                 {
                     transaction.Rollback();
+                    throw;
                 }
             }
         }
