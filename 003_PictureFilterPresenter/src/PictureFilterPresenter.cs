@@ -133,6 +133,21 @@ namespace PictureFilterPresenter
             // and if it reads Busy it still sees the old value.
             set { lock (m_Lock) if (m_Busy != value) { OnSetBusy(value); m_Busy = value; } }
         }
+        /// <summary>
+        /// Checks and sets Busy in one lock, so two operations started together never both run.
+        /// </summary>
+        bool StartBusy()
+        {
+            lock (m_Lock)
+            {
+                if (m_Busy)
+                {
+                    return false;
+                }
+                Busy = true;
+                return true;
+            }
+        }
         bool Aborted
         {
             get { lock (m_Lock) return m_Aborted; }
@@ -260,10 +275,11 @@ namespace PictureFilterPresenter
                     selectedPicture.StripData();
                     OnSetTheCurrentSimilarPicture(new SetPictureEvent(selectedPicture, metadata));
                 }
-                catch (Exception)
+                catch (Exception exp)
                 {
                     CurrentSimilarPicture = null;
                     OnSetTheCurrentSimilarPicture(new SetPictureEvent(null, null));
+                    OnFailure(new FailureEvent(Severity.Error, "Loading Picture : " + pic + "!\n" + exp.Message));
                 }
             }
             else
@@ -389,12 +405,11 @@ namespace PictureFilterPresenter
         */
         public void LoadPictureRepository()
         {
-            if (!Busy)
+            if (StartBusy())
             {
                 IList<Picture> filesToRemove = new List<Picture>();
                 try
                 {
-                    Busy = true;
                     OnCleanPictures();
 
                     IList<Picture> allPictures = new List<Picture>(m_PictureDataBase.Pictures);
@@ -451,11 +466,10 @@ namespace PictureFilterPresenter
         */
         public void AddPictureDirectory(IEnumerable<String> directories, List<String> supportedPictures, Boolean readSubFolder, Boolean skipUnaccessibleFolders)
         {
-            if (!Busy)
+            if (StartBusy())
             {
                 try
                 {
-                    Busy = true;
                     // Each load replaces the database contents with what the given directories
                     // hold. Pictures from earlier loads are not kept.
                     m_PictureDataBase.CleanPictures();
@@ -482,6 +496,7 @@ namespace PictureFilterPresenter
 
                             // Add the directory to the search list
                             m_PictureDataBase.AddSearchDirectory(folder);
+                            int picturesBefore = m_PictureDataBase.NumberOfPictures();
 
                             // Execute in parallel
                             // Parallel execution
@@ -506,11 +521,11 @@ namespace PictureFilterPresenter
                                         OnPictureAdded(new PictureModificationEvent(p));
                                        
                                         // The progress value is the count of stored plus buffered
-                                        // pictures, not i. Iterations finish out of order, so i
-                                        // would not climb steadily. The total is the count for
-                                        // this folder only.
+                                        // pictures of this folder, not i. Iterations finish out of
+                                        // order, so i would not climb steadily. The total is the
+                                        // count for this folder only.
                                         OnReportProgress(new ProgressReportEvent("Loading Pictures", 
-                                            m_PictureDataBase.NumberOfPictures() + m_PictureDataBase.NumberOfPicturesInBuffer, 
+                                            m_PictureDataBase.NumberOfPictures() + m_PictureDataBase.NumberOfPicturesInBuffer - picturesBefore, 
                                             filePaths.Count()));
                                     }
                                     catch (Exception e)
@@ -548,12 +563,10 @@ namespace PictureFilterPresenter
         */
         public void SavePictures(IList<Picture> pictures, String folderPath)
         {
-            if (!Busy)
+            if (StartBusy())
             {
                 try
                 {
-                    Busy = true;
-
                     int count = 0;
                     foreach (Picture p in pictures)
                     {
@@ -585,11 +598,10 @@ namespace PictureFilterPresenter
         }
         public void DetectObjectsInPictures(IList<Picture> pictures, int scaledImageSize)
         {
-            if (!Busy)
+            if (StartBusy())
             {
                 try
                 {
-                    Busy = true;
                     int i = 0;
                     foreach (Picture p in pictures)
                     {
@@ -619,11 +631,10 @@ namespace PictureFilterPresenter
         */
         public void ResizeAndSavePictures(IList<Picture> pictures, String folderPath, double resizeRatio)
         {            
-            if (!Busy)
+            if (StartBusy())
             {
                 try
                 {
-                    Busy = true;
                     int count = 0;
                     foreach (Picture p in pictures)
                     {
