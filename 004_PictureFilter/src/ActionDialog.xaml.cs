@@ -113,7 +113,8 @@ namespace PictureFilter
       }
       var currentFile=selected.Filename;
       var picture = new Picture(currentFile);
-      var pictureGui = new PictureGUI(picture, (int)ImageControl.Width, (int)ImageControl.Height);
+      // The unrotated box size, as on load: the control may still hold a rotated photo's swapped size.
+      var pictureGui = new PictureGUI(picture, m_ImageWidth, m_ImageHeight);
       // The box is resized before the new source and the orientation are applied, the reverse of
       // the order used on load.
       CorrectWidthHeight(pictureGui);

@@ -50,11 +50,12 @@ namespace PictureFilter
         var adjustedTime = picture.Picture.PictureShotDateTime.Add(m_TimeOffset);
         for (int k=1;k<Trkpts.Count;k++)
         {
-          if (adjustedTime <= Trkpts[k].Time && adjustedTime >= Trkpts[k - 1].Time)
+          if (Trkpts[k].Time > Trkpts[k - 1].Time && adjustedTime <= Trkpts[k].Time && adjustedTime >= Trkpts[k - 1].Time)
           {
             // Each coordinate is treated as a line over seconds since DateTime.MinValue. For
             // example, with points at t=0s lat 10 and t=10s lat 20 and a photo at t=5s, a=1, b=10
-            // and the result is 15. If two points share a time, the division is by zero.
+            // and the result is 15. Two points that share a time are passed over, so the division
+            // is never by zero.
             var a = (Trkpts[k].Lat - Trkpts[k - 1].Lat)/(Trkpts[k].Time - Trkpts[k - 1].Time).TotalSeconds;
             var b = Trkpts[k].Lat - (Trkpts[k].Time - DateTime.MinValue).TotalSeconds * a;
 
@@ -132,10 +133,13 @@ namespace PictureFilter
         Progress.Minimum = 0;
         Progress.Value = 0;
         // Saving runs on a background thread. Progress and list updates are marshalled back
-        // through the Dispatcher because only the UI thread may touch the controls.
+        // through the Dispatcher because only the UI thread may touch the controls. The dialog is
+        // disabled and the list copied until the save ends, so nothing changes what it saves.
+        var pictures = new List<PictureGUI>(m_Pictures);
+        IsEnabled = false;
         var worker = new System.Threading.Thread(() =>
         {
-          foreach (var picture in m_Pictures)
+          foreach (var picture in pictures)
           {
             picture.ApplyGPSChanges();
             m_PictureFilterPresenter.UpdatePicture(picture.Picture);
@@ -148,6 +152,7 @@ namespace PictureFilter
                                             {
                                               ImageGeoTagList.ItemsSource = null;
                                               ImageGeoTagList.ItemsSource = m_Pictures;
+                                              IsEnabled = true;
                                             }));
         });
         worker.Priority = System.Threading.ThreadPriority.BelowNormal;
@@ -192,14 +197,14 @@ namespace PictureFilter
       try
       {
         // Only the form "-d:h:m:s" parses, so the offset can only go backwards. Any other text,
-        // including the "0:0:0:0" set at startup, resets the box. That reset changes the text
-        // again, fails to parse once more and sets the same text, and it leaves the previous
-        // offset in place.
-        var timeOffset = TimeSpan.ParseExact(TimeOffset.Text, @"\-d\:h\:m\:s", System.Globalization.CultureInfo.InvariantCulture);
+        // including the "0:0:0:0" set at startup, resets the box and the offset to zero. That
+        // reset changes the text again, fails to parse once more and sets the same text.
+        var timeOffset = TimeSpan.ParseExact(TimeOffset.Text, @"\-d\:h\:m\:s", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.TimeSpanStyles.AssumeNegative);
         m_TimeOffset = timeOffset;
       }
       catch (Exception)
       {
+        m_TimeOffset = TimeSpan.Zero;
         TimeOffset.Text = "0:0:0:0";
       }
 

@@ -438,10 +438,15 @@ namespace PictureFilter
                                             // once. The lock makes each add to the shared
                                             // presenter list, and its matching GUI event, happen
                                             // one at a time.
+                                            // The count is checked again inside the lock, so
+                                            // matches found together never pass max.
                                             lock (mylock)
                                             {
-                                                this.m_PictureFilterPresenter.SimilarPictures.Add(picture.Picture);
-                                                OnSimilarPictureAdded(this, new PictureModificationEvent(picture.Picture));
+                                                if (this.m_PictureFilterPresenter.SimilarPictures.Count < max)
+                                                {
+                                                    this.m_PictureFilterPresenter.SimilarPictures.Add(picture.Picture);
+                                                    OnSimilarPictureAdded(this, new PictureModificationEvent(picture.Picture));
+                                                }
                                             }
                                         }
                                     }
@@ -1324,7 +1329,7 @@ namespace PictureFilter
                         int scaledImageWidth = (int)(bmpOut.Width * objectDetectionScalingFactor);
                         int scaledImageHeight = (int)(bmpOut.Height * objectDetectionScalingFactor);
 
-                        System.Drawing.Bitmap scaledImageForObjectDetection = new System.Drawing.Bitmap(scaledImageWidth, scaledImageHeight);
+                        using (System.Drawing.Bitmap scaledImageForObjectDetection = new System.Drawing.Bitmap(scaledImageWidth, scaledImageHeight))
                         using (System.Drawing.Graphics fromImage = System.Drawing.Graphics.FromImage(scaledImageForObjectDetection))
                         {
                             fromImage.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
@@ -1350,10 +1355,12 @@ namespace PictureFilter
                                     // found at x=100 and width 40 is drawn at x=200 with width 80.
                                     withOriginalImage.DrawRectangle(pen, (int)(aRectangle.X / objectDetectionScalingFactor), (int)(aRectangle.Y / objectDetectionScalingFactor), (int)(aRectangle.Width / objectDetectionScalingFactor), (int)(aRectangle.Height / objectDetectionScalingFactor));
                                 }
+                                pen.Dispose();
 
                                 source = Utility.Convert(bmpOut);
                             }
                         }
+                        bmpOut.Dispose();
                     }
 
                     imageControl.Source = source;

@@ -45,6 +45,7 @@ namespace PictureFilter
                         using (MemoryStream stream = new MemoryStream())
                         {
                             thumbnail.Save(stream, ImageFormat.Png);
+                            stream.Position = 0;
                             bi.BeginInit();
                             bi.CacheOption = BitmapCacheOption.OnLoad;
                             bi.UriSource = null;

@@ -64,13 +64,13 @@ namespace PictureFilter
         /// <returns>The Windows form version of Bitmap from the WPF Bitmap</returns>
         public static Bitmap Convert(BitmapSource bitmapSource)
         {
-            // Assumes the source has 4 bytes per pixel. With a 32bpp GDI+ bitmap the row stride is
-            // also width * 4, so a single Marshal.Copy fills it. The caller owns the returned
-            // Bitmap.
+            // Assumes the source has 4 premultiplied bytes per pixel, as CreateImageSource gives.
+            // With a 32bpp GDI+ bitmap the row stride is also width * 4, so a single Marshal.Copy
+            // fills it. The caller owns the returned Bitmap.
             int stride = bitmapSource.PixelWidth * 4;
             byte[] bits = new byte[stride * bitmapSource.PixelHeight];
             bitmapSource.CopyPixels(bits, stride, 0);
-            Bitmap myBitmap = new Bitmap(bitmapSource.PixelWidth, bitmapSource.PixelHeight, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
+            Bitmap myBitmap = new Bitmap(bitmapSource.PixelWidth, bitmapSource.PixelHeight, System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
             BitmapData myBitmapData = myBitmap.LockBits(new Rectangle(0, 0, myBitmap.Width, myBitmap.Height),
                                                         ImageLockMode.WriteOnly, myBitmap.PixelFormat);
             Marshal.Copy(bits, 0, myBitmapData.Scan0, bits.Length);
@@ -92,6 +92,7 @@ namespace PictureFilter
                 // A PNG round trip keeps the BitmapImage independent of the Bitmap. OnLoad reads
                 // the stream before the using block disposes it.
                 bitmap.Save(stream, ImageFormat.Png);
+                stream.Position = 0;
                 bi.BeginInit();
                 bi.CacheOption = BitmapCacheOption.OnLoad;
                 bi.UriSource = null;
