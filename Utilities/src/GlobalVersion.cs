@@ -32,15 +32,14 @@ namespace Utilities {
             get {
                 var urlXML = new XmlDocument();
                 urlXML.LoadXml(GetWebPage(LatestVersionFile));
-                var urlLocation = urlXML.SelectSingleNode("//latestversion").InnerText;
-                return new Version(urlLocation);
+                return new Version(urlXML.SelectSingleNode("//latestversion").InnerText);
             }
         }
 
         public static void DownloadLatestVersion() {
             var urlXML = new XmlDocument();
             urlXML.LoadXml(GetWebPage(LatestVersionFile));
-            var p = new System.Diagnostics.Process();
+            var p = new Process();
             p.StartInfo.FileName = urlXML.SelectSingleNode("//latestversionurl").InnerText;
             p.StartInfo.Arguments = "-n";
             p.StartInfo.WindowStyle = ProcessWindowStyle.Maximized;

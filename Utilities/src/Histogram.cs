@@ -63,9 +63,9 @@ namespace Utilities {
                               image_pointer[redOffset] != 255
                             )
                         ) {
-                            blueHistogram[(int)Math.Floor((double)image_pointer[blueOffset] / 4)]++;
-                            greenHistogram[(int)Math.Floor((double)image_pointer[greenOffset] / 4)]++;
-                            redHistogram[(int)Math.Floor((double)image_pointer[redOffset] / 4)]++;
+                            blueHistogram[image_pointer[blueOffset] / 4]++;
+                            greenHistogram[image_pointer[greenOffset] / 4]++;
+                            redHistogram[image_pointer[redOffset] / 4]++;
                         }
                         // step by 3 - color is has R, G and B channels, so offset must be 3
                         image_pointer += offset;
@@ -110,8 +110,7 @@ namespace Utilities {
                 bot1 += dp * dp;
                 bot2 += dt * dt;
             }
-            top = top / Math.Sqrt(bot1 * bot2);
-            return top;
+            return top / Math.Sqrt(bot1 * bot2);
         }
     }
 }

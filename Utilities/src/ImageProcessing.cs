@@ -23,8 +23,8 @@ namespace Utilities
 	    {
 		    // Laplacian-style kernel: its weights sum to zero, so flat regions go to black and
 		    // only edges keep colour, which is what the saturation average then measures.
-		    var kernal = new int[,] {{1, 1, 1}, {1, -8, +1}, {1, 1, 1}};
-		    var convolutionFilter = new Convolution(kernal);
+		    var kernel = new int[,] {{1, 1, 1}, {1, -8, +1}, {1, 1, 1}};
+		    var convolutionFilter = new Convolution(kernel);
 		    // ApplyInPlace overwrites the caller's bitmap, so pass a copy if the original is still
 		    // needed.
 		    convolutionFilter.ApplyInPlace(bitmap);
@@ -55,9 +55,7 @@ namespace Utilities
 		    // other inputs make this conversion fail.
 		    var complexImage = ImageConversion.BitmapToComplexImage(bitmap);
 		    complexImage.ForwardFourierTransform();
-		    var fftImage = complexImage.ToBitmap();
-
-		    return fftImage;
+		    return complexImage.ToBitmap();
 	    }
 
 	    /// <summary>
