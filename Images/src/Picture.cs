@@ -403,11 +403,11 @@ namespace Images
                         new MemoryStream(thumbnails.Length))
                     {
                         stream.Write(thumbnails, 0, thumbnails.Length);
-                        using (Image immage = Image.FromStream(stream))
+                        using (Image image = Image.FromStream(stream))
                         {
                             // Copied into a new Bitmap because an image read from a stream needs
                             // that stream alive, and the stream is disposed on leaving this block.
-                            return new Bitmap(immage, immage.Width, immage.Height);
+                            return new Bitmap(image, image.Width, image.Height);
                         }
                     }
                 }
@@ -465,8 +465,7 @@ namespace Images
         public Picture(String filePath, bool stripData)
             : this(filePath)
         {
-            var immage = new Bitmap(filePath);
-            m_Image = immage;
+            m_Image = new Bitmap(filePath);
             if (stripData)
             {
                 StripData();
@@ -477,26 +476,26 @@ namespace Images
         {
             var propItemlong = m_Image.GetPropertyItem((int)ExifMethods.GpsLongitude);
             var longData = new GPSRational(propItemlong.Value);
-            double dtemp = longData.ToDouble();
+            double longitude = longData.ToDouble();
             // EXIF stores the magnitude only; the reference letter gives the sign, west being
             // negative.
             if (GetEXIFData("Gps LongitudeRef") == "W")
             {
-                dtemp = -dtemp;
+                longitude = -longitude;
             }
-            return (float)dtemp;
+            return (float)longitude;
         }
 
         private float GetLatitude()
         {
             var propItemlat = m_Image.GetPropertyItem((int)ExifMethods.GpsLatitude);
             var latData = new GPSRational(propItemlat.Value);
-            double dtemp = latData.ToDouble();
+            double latitude = latData.ToDouble();
             if (GetEXIFData("Gps LatitudeRef") == "S")
             {
-                dtemp = -dtemp;
+                latitude = -latitude;
             }
-            return (float)dtemp;
+            return (float)latitude;
         }
 
         /// <summary>
@@ -565,7 +564,7 @@ namespace Images
                 this.m_PictureShotDateTime = fileInfo.LastWriteTime;
             }
 
-            //Only load immage to get width, height
+            //Only load image to get width, height
             this.m_Width = (ushort)m_Image.Width;
             this.m_Height = (ushort)m_Image.Height;
 
@@ -597,9 +596,9 @@ namespace Images
             //get histogram of the picture's thumbnail
             using(var thumbnail = GetThumbnail())
             {
-                using (var immage = new Bitmap(thumbnail))
+                using (var image = new Bitmap(thumbnail))
                 {
-                    Histogram.GetHistogram(immage, 
+                    Histogram.GetHistogram(image, 
                                     out m_RedHistogram, out m_GreenHistogram, out m_BlueHistogram);
                 }
             }
@@ -633,17 +632,17 @@ namespace Images
         {
             // Downscales to fit inside a square of scaledImageSize, e.g. 3000x2000 at 600 gives
             // 600x400, before running face detection on the copy.
-            using (var immage = new Bitmap(FilePath))
+            using (var image = new Bitmap(FilePath))
             {
                 // Compute factor to fit the entire image into the requested size.
-                float factor = Math.Min((float)scaledImageSize / immage.Width,
-                                        (float)scaledImageSize / immage.Height);
+                float factor = Math.Min((float)scaledImageSize / image.Width,
+                                        (float)scaledImageSize / image.Height);
 
-                int width = (int)Math.Max(immage.Width * factor, 1f);
-                int height = (int)Math.Max(immage.Height * factor, 1f);
-                using (var smallImmage = new Bitmap(width, height))
+                int width = (int)Math.Max(image.Width * factor, 1f);
+                int height = (int)Math.Max(image.Height * factor, 1f);
+                using (var smallImage = new Bitmap(width, height))
                 {
-                    using (var g = Graphics.FromImage((Image)smallImmage))
+                    using (var g = Graphics.FromImage(smallImage))
                     {
                         g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
                         g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
@@ -653,10 +652,9 @@ namespace Images
                         // empty bitmap.
                         g.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceCopy;
 
-                        g.DrawImage(immage, new Rectangle(0, 0, width, height));
+                        g.DrawImage(image, new Rectangle(0, 0, width, height));
 
-                        var faces = ImageProcessing.DetectFacesOpenCV(smallImmage, 1.2f);
-                        m_ObjectDetected = faces;
+                        m_ObjectDetected = ImageProcessing.DetectFacesOpenCV(smallImage, 1.2f);
                     }
                 }
             }
@@ -670,9 +668,9 @@ namespace Images
             Image originalImage = Image.FromFile(FilePath);
             var imageFormat = originalImage.RawFormat;
 
-            using (Bitmap immage = new Bitmap(originalImage.Width, originalImage.Height))
+            using (Bitmap image = new Bitmap(originalImage.Width, originalImage.Height))
             {
-                using (var g = Graphics.FromImage(immage))
+                using (var g = Graphics.FromImage(image))
                 {
                     g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
                     g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
@@ -689,12 +687,12 @@ namespace Images
                     // tags, which is what removes the position.
                     if (p.Id < 1 || p.Id > 4)
                     {
-                        immage.SetPropertyItem(p);
+                        image.SetPropertyItem(p);
                     }
                 }
                 // Must be disposed before Save, because Image.FromFile keeps the file locked.
                 originalImage.Dispose();
-                immage.Save(FilePath, imageFormat);
+                image.Save(FilePath, imageFormat);
             }
             StripData();
         }
@@ -708,8 +706,8 @@ namespace Images
             GPSRational GPSLongRat = new GPSRational(Math.Abs(dLong));
             GPSRational GPSLatRat = new GPSRational(Math.Abs(dLat));
 
-            byte[] bConv = GPSLongRat.ToBytes();
-            byte[] bConv2 = GPSLatRat.ToBytes();
+            byte[] longitudeBytes = GPSLongRat.ToBytes();
+            byte[] latitudeBytes = GPSLatRat.ToBytes();
 
             // Zero is written as "S" or "W"; the magnitude is still zero, so the position is
             // unchanged.
@@ -722,8 +720,8 @@ namespace Images
             {
                 m_EXIFextractor.setTag((int)ExifMethods.GpsLatitudeRef, "S\0");
             }
-            m_EXIFextractor.setTag((int)ExifMethods.GpsLatitude, bConv2.Length,
-                            (short)PropertyTagType.Rational, bConv2);
+            m_EXIFextractor.setTag((int)ExifMethods.GpsLatitude, latitudeBytes.Length,
+                            (short)PropertyTagType.Rational, latitudeBytes);
             if (dLong > 0)
             {
                  m_EXIFextractor.setTag((int)ExifMethods.GpsLongitudeRef, "E\0");
@@ -732,13 +730,13 @@ namespace Images
             {
                 m_EXIFextractor.setTag((int)ExifMethods.GpsLongitudeRef, "W\0");
             }
-            m_EXIFextractor.setTag((int)ExifMethods.GpsLongitude, bConv.Length,
-                                    (short)PropertyTagType.Rational, bConv);
+            m_EXIFextractor.setTag((int)ExifMethods.GpsLongitude, longitudeBytes.Length,
+                                    (short)PropertyTagType.Rational, longitudeBytes);
 
             var imageFormat = originalImage.RawFormat;
-            using (var immage = new Bitmap(originalImage.Width, originalImage.Height))
+            using (var image = new Bitmap(originalImage.Width, originalImage.Height))
             {
-                using (var g = Graphics.FromImage(immage))
+                using (var g = Graphics.FromImage(image))
                 {
                     g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
                     g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
@@ -753,10 +751,10 @@ namespace Images
                 // the extractor, onto the new bitmap.
                 foreach (PropertyItem p in originalImage.PropertyItems)
                 {
-                    immage.SetPropertyItem(p);
+                    image.SetPropertyItem(p);
                 }
                 originalImage.Dispose();
-                immage.Save(FilePath, imageFormat);
+                image.Save(FilePath, imageFormat);
             }
             // Cached coordinates are updated only after the file was saved, so a failed save
             // leaves them as before.

@@ -166,9 +166,9 @@ namespace Images
             {
                 if (Directory.Exists(dir))
                 {
-                    foreach (var fil in Images.Picture.SupportedPictures)
+                    foreach (var pattern in Picture.SupportedPictures)
                     {
-                        var filePaths = Directory.GetFiles(dir, fil,
+                        var filePaths = Directory.GetFiles(dir, pattern,
                                             SearchOption.AllDirectories);
 
                         // Added once, however many file patterns match.
@@ -269,9 +269,9 @@ namespace Images
         /// <summary>
         /// Find Pictures of close creation date
         /// </summary>
-        public IEnumerable<Picture> FindPicturesOfCloseCreationDate(Picture pic, int dateTime)
+        public IEnumerable<Picture> FindPicturesOfCloseCreationDate(Picture pic, int seconds)
         {
-            return m_PictureRepository.GetPicturesOfCloseCreateDateTime(pic, dateTime);
+            return m_PictureRepository.GetPicturesOfCloseCreateDateTime(pic, seconds);
         }
 
         /// <summary>

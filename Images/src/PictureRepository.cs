@@ -108,21 +108,20 @@ namespace Images
         }
 
         /// <summary>
-        /// Returns pictures shot within dateTime seconds either side of the given picture,
+        /// Returns pictures shot within the given seconds either side of the given picture,
         /// inclusive at both ends; for example, 60 with a shot time of 12:00:00 matches 11:59:00
         /// through 12:01:00.
         /// </summary>
-        public IList<Picture> GetPicturesOfCloseCreateDateTime(Picture picture, int dateTime)
+        public IList<Picture> GetPicturesOfCloseCreateDateTime(Picture picture, int seconds)
         {
             using (ISession session = NHibernateHelper.OpenSession())
             {
-                var timeDiff = System.TimeSpan.FromSeconds(dateTime);
-                IList<Picture> pictures = session.CreateCriteria<Picture>()
+                var timeDiff = System.TimeSpan.FromSeconds(seconds);
+                return session.CreateCriteria<Picture>()
                         .Add(Restrictions.Ge("PictureShotDateTime", picture.PictureShotDateTime.Subtract(timeDiff)))
                         .Add(Restrictions.Le("PictureShotDateTime", picture.PictureShotDateTime.Add(timeDiff)))
                         .Add(Restrictions.Not(Restrictions.Eq("FilePath", picture.FilePath)))
                         .List<Picture>();
-                return pictures;
             }
         }
 
