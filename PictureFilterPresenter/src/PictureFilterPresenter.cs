@@ -203,8 +203,7 @@ namespace PictureFilterPresenter
             {
                 try
                 {
-                    Picture selectedPicture = null;
-                    selectedPicture = m_PictureDataBase.GetPicture(pic);
+                    Picture selectedPicture = m_PictureDataBase.GetPicture(pic);
 
                     CurrentPicture = selectedPicture;
 
@@ -214,14 +213,14 @@ namespace PictureFilterPresenter
                     metadata.Add(new MetaDataPair("FilePath", CurrentPicture.FilePath));
 
 
-                    foreach (String exifTagNames in translator.Values)
+                    foreach (String exifTagName in translator.Values)
                     {
-                        String exifTagValues = selectedPicture.GetEXIFData(exifTagNames);
+                        String exifTagValue = selectedPicture.GetEXIFData(exifTagName);
                         // Tags with an empty value are left out, so the metadata list always
                         // starts with FilePath and holds only tags that have data.
-                        if (exifTagValues != String.Empty)
+                        if (exifTagValue != String.Empty)
                         {
-                            metadata.Add(new MetaDataPair(exifTagNames, exifTagValues));
+                            metadata.Add(new MetaDataPair(exifTagName, exifTagValue));
                         }
                     }
 
@@ -264,12 +263,12 @@ namespace PictureFilterPresenter
                     metadata.Add(new MetaDataPair("FilePath", m_CurrentSimilarPicture.FilePath));
                     
 
-                    foreach (String exifTagNames in translator.Values)
+                    foreach (String exifTagName in translator.Values)
                     {
-                        String exifTagValues = selectedPicture.GetEXIFData(exifTagNames);
-                        if (exifTagValues != String.Empty)
+                        String exifTagValue = selectedPicture.GetEXIFData(exifTagName);
+                        if (exifTagValue != String.Empty)
                         {
-                            metadata.Add(new MetaDataPair(exifTagNames, exifTagValues));
+                            metadata.Add(new MetaDataPair(exifTagName, exifTagValue));
                         }
                     }
                     selectedPicture.StripData();
@@ -292,11 +291,11 @@ namespace PictureFilterPresenter
         * @brief Search for pictures who are similar to the picture "pic"
         * @param pic : current picture
         * @param findPicture : similarity type
-        * @param dateTime : the maximum validate time for decision 
+        * @param seconds : the maximum validate time for decision 
         * @param ratio : ratio of the picture's size to search for similar images
         * @param maxPicture : a maximum pictures to return
         */
-        public void SearchSimilarPictures(Picture pic, String findPicture, int dateTime = 0, double ratio = 0.9 , int maxPicture = 1000)
+        public void SearchSimilarPictures(Picture pic, String findPicture, int seconds = 0, double ratio = 0.9 , int maxPicture = 1000)
         {
             if (pic != null)
             {
@@ -317,7 +316,7 @@ namespace PictureFilterPresenter
                 }
                 else if (findPicture == FindSimilarPictures.SimilarPictureInDateTime.ToString())
                 {
-                    foundItems = m_PictureDataBase.FindPicturesOfCloseCreationDate(pic, dateTime);
+                    foundItems = m_PictureDataBase.FindPicturesOfCloseCreationDate(pic, seconds);
                 }
                 else if (findPicture == FindSimilarPictures.PicturesInTheSameFolder.ToString())
                 {
@@ -702,14 +701,14 @@ namespace PictureFilterPresenter
                     OnSetTheCurrentSimilarPicture(new SetPictureEvent(null, null));
                 }
 
-                foreach (Picture pa in SimilarPictures)
+                foreach (Picture similarPicture in SimilarPictures)
                 {
-                    if (pa.FilePath == selectedFileName)
+                    if (similarPicture.FilePath == selectedFileName)
                     {
                         // The loop must stop right after Remove, because changing a List during
                         // foreach makes the next step of the enumerator throw.
-                        SimilarPictures.Remove(pa);
-                        OnSimilarPictureRemoved(new PictureModificationEvent(pa));
+                        SimilarPictures.Remove(similarPicture);
+                        OnSimilarPictureRemoved(new PictureModificationEvent(similarPicture));
                         break;
                     }
                 }
