@@ -55,7 +55,7 @@ namespace PictureFilter
 
       // Sizes depend on the laid-out grid, so they are read only once the window has loaded. The
       // first selected file is previewed, and none is shown if nothing is selected.
-      Loaded += (param0, param1) =>
+      Loaded += (sender, e) =>
                {
                  ImageControl.Width = FirstColumn.ActualWidth;
                  ImageControl.Height = FirstRow.ActualHeight;
@@ -111,8 +111,7 @@ namespace PictureFilter
       {
         return;
       }
-      var currentFile=selected.Filename;
-      var picture = new Picture(currentFile);
+      var picture = new Picture(selected.Filename);
       // The unrotated box size, as on load: the control may still hold a rotated photo's swapped size.
       var pictureGui = new PictureGUI(picture, m_ImageWidth, m_ImageHeight);
       // The box is resized before the new source and the orientation are applied, the reverse of

@@ -44,7 +44,7 @@ namespace PictureFilter
     /// </summary>
     private void SearchGeoTagkButtonClick(object sender, RoutedEventArgs e)
     {
-      var cntr = 0;
+      var count = 0;
       foreach (var picture in m_Pictures)
       {
         var adjustedTime = picture.Picture.PictureShotDateTime.Add(m_TimeOffset);
@@ -64,7 +64,7 @@ namespace PictureFilter
             picture.Latitude = (float)(a * (adjustedTime - DateTime.MinValue).TotalSeconds + b);
             picture.Longitude = (float)(c * (adjustedTime - DateTime.MinValue).TotalSeconds + d);
             picture.Picture.PictureGPSDateTime = adjustedTime;
-            cntr++;
+            count++;
             break;
           }
         }
@@ -72,9 +72,9 @@ namespace PictureFilter
       // Resetting ItemsSource forces the list to redraw the changed item values.
       ImageGeoTagList.ItemsSource = null;
       ImageGeoTagList.ItemsSource = m_Pictures;
-      if (cntr > 0)
+      if (count > 0)
       {
-        MessageBox.Show(cntr + " pictures are found with matching date-time and GPS coordinate!", "Geotag found!", MessageBoxButton.OK,MessageBoxImage.Asterisk);
+        MessageBox.Show(count + " pictures are found with matching date-time and GPS coordinate!", "Geotag found!", MessageBoxButton.OK,MessageBoxImage.Asterisk);
       }
     }
 
@@ -83,15 +83,13 @@ namespace PictureFilter
         using (var openFileDlg = new System.Windows.Forms.OpenFileDialog())
         {
           openFileDlg.CheckPathExists = true;
-          var filter = "GPS eXchange|*.gpx";
-          openFileDlg.Filter = filter;
+          openFileDlg.Filter = "GPS eXchange|*.gpx";
           if (openFileDlg.ShowDialog() == System.Windows.Forms.DialogResult.OK)
           {
             using (var sr = new System.IO.StreamReader(openFileDlg.FileName))
             {
               GeoTrackFileName.Text += System.IO.Path.GetFileName(openFileDlg.FileName)+";";
-              var text = sr.ReadToEnd();
-              var gpx = new GPXClass(text);
+              var gpx = new GPXClass(sr.ReadToEnd());
               foreach (var track in gpx.Tracks)
               {
                 foreach (var segment in track.Segments)
@@ -184,7 +182,7 @@ namespace PictureFilter
       bool modified = false;
       foreach (var picture in m_Pictures)
       {
-        modified = modified || picture.GpSmodified;
+        modified = modified || picture.GPSModified;
       }
       if (modified)
       {
@@ -199,8 +197,7 @@ namespace PictureFilter
         // Only the form "-d:h:m:s" parses, so the offset can only go backwards. Any other text,
         // including the "0:0:0:0" set at startup, resets the box and the offset to zero. That
         // reset changes the text again, fails to parse once more and sets the same text.
-        var timeOffset = TimeSpan.ParseExact(TimeOffset.Text, @"\-d\:h\:m\:s", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.TimeSpanStyles.AssumeNegative);
-        m_TimeOffset = timeOffset;
+        m_TimeOffset = TimeSpan.ParseExact(TimeOffset.Text, @"\-d\:h\:m\:s", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.TimeSpanStyles.AssumeNegative);
       }
       catch (Exception)
       {

@@ -166,7 +166,7 @@ namespace PictureFilter
 
             // Resize the image controls along with the window.
 
-            this.Loaded += (param0, param1) =>
+            this.Loaded += (sender, e) =>
             {
                 this.m_ImageControlWidth = (int)this.ImageTabControl.ActualWidth;
                 // Subtracting the tab item's height leaves room for the tab header strip, so the
@@ -180,7 +180,7 @@ namespace PictureFilter
                 this.SimilarImageControl.Height = this.m_ImageControlHeight;
             };
 
-            this.SizeChanged += (param0, param1) =>
+            this.SizeChanged += (sender, e) =>
             {
                 this.m_ImageControlWidth = (int)this.ImageTabControl.ActualWidth;
                 this.m_ImageControlHeight = (int)(this.ImageTabControl.ActualHeight - this.SelectedPicture.ActualHeight);
@@ -410,7 +410,7 @@ namespace PictureFilter
                     double ratio = this.m_Options.HistogramSimilarityRatio;
                     int max = this.m_Options.MaxSimilarPictures;
 
-                    object mylock = new object();
+                    object similarPicturesLock = new object();
 
                     // This branch handles the SimilarPictureInHistogram choice. It runs a
                     // histogram-only scan here instead of the presenter search, using the current
@@ -440,7 +440,7 @@ namespace PictureFilter
                                             // one at a time.
                                             // The count is checked again inside the lock, so
                                             // matches found together never pass max.
-                                            lock (mylock)
+                                            lock (similarPicturesLock)
                                             {
                                                 if (this.m_PictureFilterPresenter.SimilarPictures.Count < max)
                                                 {
@@ -1579,8 +1579,7 @@ namespace PictureFilter
                 int width = (int)Math.Max(1, pic.Width * this.m_Options.ResizeRatio);
                 int height = (int)Math.Max(1, pic.Height * this.m_Options.ResizeRatio);
                 
-                var filter = "Image file|*" + Path.GetExtension(this.CurrentImage);
-                saveFileDialog.Filter = filter;
+                saveFileDialog.Filter = "Image file|*" + Path.GetExtension(this.CurrentImage);
                 // The suggested name carries the new size, for example "IMG_1_1000x750.jpg". The
                 // filter still uses the source file's extension.
                 saveFileDialog.FileName = Path.GetFileNameWithoutExtension(this.CurrentImage) + "_" + width + "x" + height + ".jpg";
@@ -1603,8 +1602,7 @@ namespace PictureFilter
                 int width = (int)Math.Max(1, pic.Width * this.m_Options.ResizeRatio);
                 int height = (int)Math.Max(1, pic.Height * this.m_Options.ResizeRatio);
 
-                var filter = "Image file|*" + Path.GetExtension(this.CurrentSimilarImage);
-                saveFileDialog.Filter = filter;
+                saveFileDialog.Filter = "Image file|*" + Path.GetExtension(this.CurrentSimilarImage);
                 saveFileDialog.FileName = Path.GetFileNameWithoutExtension(this.CurrentSimilarImage) + "_" + width + "x" + height + ".jpg";
 
                 if (saveFileDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
@@ -1620,8 +1618,7 @@ namespace PictureFilter
             {
                 saveFileDialog.CheckPathExists = true;
 
-                var filter = "Image file|*" + Path.GetExtension(this.CurrentImage);
-                saveFileDialog.Filter = filter;
+                saveFileDialog.Filter = "Image file|*" + Path.GetExtension(this.CurrentImage);
                 saveFileDialog.FileName = Path.GetFileName(this.CurrentImage);
 
                 if (saveFileDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
@@ -1672,8 +1669,7 @@ namespace PictureFilter
             {
                 saveFileDialog.CheckPathExists = true;
 
-                var filter = "Image file|*" + Path.GetExtension(this.CurrentSimilarImage);
-                saveFileDialog.Filter = filter;
+                saveFileDialog.Filter = "Image file|*" + Path.GetExtension(this.CurrentSimilarImage);
                 saveFileDialog.FileName = Path.GetFileName(this.CurrentSimilarImage);
 
                 if (saveFileDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)

@@ -288,10 +288,10 @@ namespace PictureFilter
             {
                 // The latest version is read once and compared with the running version. An equal
                 // or older value counts as up to date.
-                System.Version currVerson = Utilities.GlobalVersion.LatestPictureFilterVersion;
-                if (currVerson > Utilities.GlobalVersion.CurrentPictureFilterVersion)
+                System.Version latestVersion = Utilities.GlobalVersion.LatestPictureFilterVersion;
+                if (latestVersion > Utilities.GlobalVersion.CurrentPictureFilterVersion)
                 {
-                    if (MessageBox.Show("The latest version PictureFilter is " + currVerson + ". Do you want to download?",
+                    if (MessageBox.Show("The latest version PictureFilter is " + latestVersion + ". Do you want to download?",
                         "New version of PictureFilter is available on SourceForge.",
                         MessageBoxButton.YesNo,
                         MessageBoxImage.Question) == MessageBoxResult.Yes)

@@ -23,7 +23,7 @@ namespace PictureFilter
         private readonly int m_Width;
 
         private readonly int m_Height;
-        private bool m_GPSmodified;
+        private bool m_GPSModified;
 
         /// <summary>
         /// Gets the thumbnail bitmap source.
@@ -79,16 +79,12 @@ namespace PictureFilter
         {
             get
             {
-                BitmapSource bitmap = null;
-
                 // Same fit-to-box scaling as the thumbnail fallback, always decoded from the file.
                 var scale = Math.Min((float)m_Width / m_Picture.Width, (float)m_Height / m_Picture.Height);
 
-                bitmap = Utility.CreateImageSource(m_Picture.FilePath,
+                return Utility.CreateImageSource(m_Picture.FilePath,
                     (int)Math.Max(m_Picture.Width * scale, 1),
                     (int)Math.Max(m_Picture.Height * scale, 1));
-
-                return bitmap;
             }
         }
 
@@ -273,7 +269,7 @@ namespace PictureFilter
                     Path.GetExtension(m_Picture.FilePath).ToUpper() == ".TIF")
                 {
                     this.m_Longitude = value;
-                    m_GPSmodified = true;
+                    m_GPSModified = true;
                 }
             }
         }
@@ -291,16 +287,16 @@ namespace PictureFilter
                     Path.GetExtension(m_Picture.FilePath).ToUpper() == ".TIF")
                 {
                     m_Latitude = value;
-                    m_GPSmodified = true;
+                    m_GPSModified = true;
                 }
             }
         }
         
-        public bool GpSmodified
+        public bool GPSModified
         {
             get
             {
-                return this.m_GPSmodified;
+                return this.m_GPSModified;
             }
         }
         /// <summary>
@@ -310,12 +306,12 @@ namespace PictureFilter
         {
             get
             {
-                return GpSmodified ? "GreenYellow" : "Transparent";
+                return GPSModified ? "GreenYellow" : "Transparent";
             }
         }
         public void ApplyGPSChanges()
         {
-            if (GpSmodified)
+            if (GPSModified)
             {
                 // If either coordinate is NaN, all GPS data is removed rather than writing only
                 // half a position.
@@ -329,7 +325,7 @@ namespace PictureFilter
                 }
                 // The flag is cleared only after the write returns. A throwing write leaves the
                 // edit pending.
-                m_GPSmodified = false;
+                m_GPSModified = false;
             }
         }
 
@@ -347,7 +343,7 @@ namespace PictureFilter
             // Edits start from the coordinates already stored in the picture.
             this.m_Longitude = picture.Longitude;
             this.m_Latitude = picture.Latitude;
-            m_GPSmodified = false;
+            m_GPSModified = false;
         }
     }
 }
