@@ -1278,23 +1278,8 @@ namespace PictureFilter
 
             if (thumbNail != null)
             {
-                BitmapImage bi = new BitmapImage();
-
-                using (MemoryStream ms = new MemoryStream())
-                {
-                    thumbNail.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
-
-                    bi.BeginInit();
-                    
-                    // OnLoad makes the bitmap decode fully inside EndInit, so the memory stream
-                    // can be disposed when the using block ends and the image still shows.
-                    bi.CacheOption = BitmapCacheOption.OnLoad;
-                    bi.UriSource = null;
-                    bi.StreamSource = ms;
-                    bi.EndInit();
-                }
-
-                imageControl.Source = bi;
+                // The PNG round trip reads its stream from the start.
+                imageControl.Source = Utility.Convert(thumbNail);
 
                 // The thumbnail is shown straight away as a quick preview. The full-resolution
                 // source built on the dispatcher below replaces it later.

@@ -1,7 +1,6 @@
 namespace PictureFilter
 {
     using System;
-    using System.Drawing.Imaging;
     using System.IO;
     using System.Windows.Media.Imaging;
 
@@ -33,26 +32,13 @@ namespace PictureFilter
         {
             get
             {
-                // The thumbnail is disposed after use. It is re-encoded as PNG into a BitmapImage
-                // with OnLoad, so the pixels are read at EndInit and the stream can be closed.
+                // The thumbnail is disposed after use, once Utility.Convert has re-encoded it.
                 using (var thumbnail = m_Picture.Thumbnail)
                 {
                     BitmapSource retval = null;
                     if (thumbnail != null)
                     {
-                        BitmapImage bi = new BitmapImage();
-                        
-                        using (MemoryStream stream = new MemoryStream())
-                        {
-                            thumbnail.Save(stream, ImageFormat.Png);
-                            stream.Position = 0;
-                            bi.BeginInit();
-                            bi.CacheOption = BitmapCacheOption.OnLoad;
-                            bi.UriSource = null;
-                            bi.StreamSource = stream;
-                            bi.EndInit();
-                        }
-                        retval = bi;
+                        retval = Utility.Convert(thumbnail);
                     }
                     else
                     {
